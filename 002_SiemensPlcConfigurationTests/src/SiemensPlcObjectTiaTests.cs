@@ -1,6 +1,6 @@
 using NUnit.Framework;
-using CALVETIX.IPEmotion.Acquisition.MalApi;
-using CALVETIX.IPEmotion.Acquisition.MalTestApi;
+using IPETRONIK.IPEmotion.Acquisition.MalApi;
+using IPETRONIK.IPEmotion.Acquisition.MalTestApi;
 
 namespace SiemensPlc.Configuration.Tests
 {
