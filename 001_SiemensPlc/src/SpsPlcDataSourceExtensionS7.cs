@@ -128,9 +128,10 @@ namespace SiemensPlc
             if (this.BitAddress != (int)channel.GetParameter("bitAddress"))
                 return false;
 
-            // The channel type name must equal ChannelTypeName followed by DataTypeName, compared
-            // case-sensitively.
-            if (String.Compare(ChannelTypeName + DataTypeName, channel.TypeName) != 0)
+            // The channel type name must equal the type the import creates, compared
+            // case-sensitively: data-block entries hold it whole in ChannelTypeName
+            // ("DataModuleInt"), the others as ChannelTypeName followed by DataTypeName.
+            if (String.Compare(ModuleTypeName == "DataModule" ? ChannelTypeName : ChannelTypeName + DataTypeName, channel.TypeName) != 0)
                 return false;
 
             // The data block number is checked only for channels under a DataModule; channels
