@@ -121,7 +121,7 @@ namespace SiemensPlc.Example
         static void PrintTree(IMalNode node, int depth)
         {
             string parameters = string.Concat(new[] { "address", "byteAddress", "bitAddress", "path" }
-                .Where(name => node.GetParameter(name) != null && node.GetParameter(name).ToString() != string.Empty)
+                .Where(name => !string.IsNullOrEmpty(node.GetParameter(name)?.ToString()))
                 .Select(name => " " + name + "=" + node.GetParameter(name)));
             Console.WriteLine("{0}{1} [{2}]{3}", new string(' ', depth * 2), node.Name, node.TypeName, parameters);
             foreach (IMalNode child in node.ChildMalNodeList)
