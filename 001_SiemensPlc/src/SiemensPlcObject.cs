@@ -66,12 +66,13 @@ namespace SiemensPlc
                 return Configuration.Properties.Resources.FILE_NOT_EXISTING;
             }
 
+            FileStream fileStream = null;
             try
             {
                 // FileShare.ReadWrite lets the table be read while another program still has it
                 // open. The windows-1252 encoding is used so that non-ASCII characters in names
                 // and comments decode correctly.
-                FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 StreamReader reader = new StreamReader(fileStream, Encoding.GetEncoding("windows-1252"));
 
                 char[] quoteArray = new char[1];
@@ -313,6 +314,11 @@ namespace SiemensPlc
                 selectionList = null;
                 malNode.TraceInformation(string.Format("Exception at symbol table import: {0}", ex));
                 return Configuration.Properties.Resources.IMPORT_FAILED;
+            }
+            finally
+            {
+                // Closes the table on success and on failure alike.
+                fileStream?.Dispose();
             }
             // An empty string means success; every failure returns a localized message.
             return string.Empty;
@@ -867,15 +873,18 @@ namespace SiemensPlc
                 }
                 else
                 {
+                    string tmpFile = null;
                     try
                     {
                         // The loaded symbols are saved to a temporary file and stored
                         // base64-encoded in "aglFile". ExportSelectTiaProject later writes exactly
                         // these bytes back out.
-                        string tmpFile = Path.GetTempFileName();
+                        tmpFile = Path.GetTempFileName();
                         ret = AGLink.AGL4.Symbolic_SaveAGLinkSymbolsToFile(pHandle, tmpFile);
                         if (ret != 0)
                         {
+                            AGLink.AGL4.Symbolic_FreeHandle(pHandle);
+                            File.Delete(tmpFile);
                             return Configuration.Properties.Resources.OPEN_PROJECT;
                         }
                         byte[] bytes = File.ReadAllBytes(tmpFile);
@@ -885,6 +894,11 @@ namespace SiemensPlc
                     }
                     catch (Exception ex)
                     {
+                        AGLink.AGL4.Symbolic_FreeHandle(pHandle);
+                        if (tmpFile != null)
+                        {
+                            File.Delete(tmpFile);
+                        }
                         selectionList = null;
                         malNode.TraceInformation(string.Format("Exception at s7 project import: {0}", ex));
                         return Configuration.Properties.Resources.OPEN_PROJECT;
