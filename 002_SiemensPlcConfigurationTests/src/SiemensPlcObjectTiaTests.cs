@@ -140,15 +140,20 @@ namespace SiemensPlc.Configuration.Tests
             // create selection object & prepare data object
             IMalSelection exportSelection = new MalSelectionTestClass();
 
-            // export to temp file
-            var error = tiaFromConfiguration.ExportSelectTiaProject(exportFileName, exportSelection);
+            try
+            {
+                // export to temp file
+                var error = tiaFromConfiguration.ExportSelectTiaProject(exportFileName, exportSelection);
 
-            // check returned error and exported file
-            Assert.IsEmpty(error);
-            Assert.Greater((new System.IO.FileInfo(exportFileName)).Length, 0);
-
-            // clean up
-            System.IO.File.Delete(exportFileName);
+                // check returned error and exported file
+                Assert.IsEmpty(error);
+                Assert.Greater((new System.IO.FileInfo(exportFileName)).Length, 0);
+            }
+            finally
+            {
+                // clean up, also when an assertion fails
+                System.IO.File.Delete(exportFileName);
+            }
         }
     }
 }
