@@ -675,7 +675,7 @@ namespace SiemensPlc
             }
 
             newChannel.Active = true;
-            // Quotes are removed from channel names. Data block names at line 634 keep theirs.
+            // Quotes are removed from channel names; data block names keep theirs.
             newChannel.Name = name.Replace("\"", string.Empty);
             newChannel.Comment = comment;
             newChannel.SetParameter("byteAddress", byteAddress);
@@ -1094,15 +1094,15 @@ namespace SiemensPlc
             AGLink.AGL4.TypeState state = unchecked((AGLink.AGL4.TypeState)(-1));
             ParseTiaNodeSchemaInfos(p_node, ref system_scope_type, ref system_type_state, ref state, ref hierarchy_type);
 
-            AGLink.AGL4.SystemType action_system_type = unchecked((AGLink.AGL4.SystemType)(-1));
-            ret = AGLink.AGL4.Symbolic_GetSystemType(p_node, ref action_system_type);
+            AGLink.AGL4.SystemType system_type = unchecked((AGLink.AGL4.SystemType)(-1));
+            ret = AGLink.AGL4.Symbolic_GetSystemType(p_node, ref system_type);
             if (ret != 0)
             {
                 TraceLibraryResult("ParseTiaNodeInfos", "Symbolic_GetSystemType", ret, true);
             }
 
             bool isData;
-            switch (action_system_type)
+            switch (system_type)
             {
                 case AGLink.AGL4.SystemType.STY_BOOL: // var
                 case AGLink.AGL4.SystemType.STY_BYTE:
@@ -1163,7 +1163,7 @@ namespace SiemensPlc
                         case 0: type = "Bool"; break;
                         case 1: type = "Byte"; break;
                         case 2:
-                            if (action_system_type == AGLink.AGL4.SystemType.STY_INT)
+                            if (system_type == AGLink.AGL4.SystemType.STY_INT)
                             {
                                 type = "Int";
                             }
@@ -1173,11 +1173,11 @@ namespace SiemensPlc
                             }
                             break;
                         case 3:
-                            if (action_system_type == AGLink.AGL4.SystemType.STY_REAL)
+                            if (system_type == AGLink.AGL4.SystemType.STY_REAL)
                             {
                                 type = "Real";
                             }
-                            else if (action_system_type == AGLink.AGL4.SystemType.STY_DINT)
+                            else if (system_type == AGLink.AGL4.SystemType.STY_DINT)
                             {
                                 type = "Dint";
                             }
@@ -1267,7 +1267,7 @@ namespace SiemensPlc
                         // Char, SINT, TIME and S5T are accepted here, unlike in the
                         // absolute-address branch. An unknown type is traced and leaves the type
                         // empty, so no entry is made.
-                        switch (action_system_type)
+                        switch (system_type)
                         {
                             case AGLink.AGL4.SystemType.STY_BOOL: { type = "Bool"; } break;
                             case AGLink.AGL4.SystemType.STY_BYTE: { type = "Byte"; } break;
@@ -1283,7 +1283,7 @@ namespace SiemensPlc
                             case AGLink.AGL4.SystemType.STY_UINT: { type = "Word"; } break;
                             case AGLink.AGL4.SystemType.STY_UDINT: { type = "Dword"; } break;
                             case AGLink.AGL4.SystemType.STY_DINT: { type = "Dint"; } break;
-                            default: { MalNode.TraceInformation(string.Format("ParseTiaNodeInfos-Unknown system type: {0}", action_system_type)); } break;
+                            default: { MalNode.TraceInformation(string.Format("ParseTiaNodeInfos-Unknown system type: {0}", system_type)); } break;
                         }
                         string moduleName = string.Empty;
                         string channelName = string.Empty;
@@ -1341,7 +1341,7 @@ namespace SiemensPlc
             {
                 ParseTiaTagInfos(p_node);
             }
-            if (action_system_type == AGLink.AGL4.SystemType.STY_STRING || action_system_type == AGLink.AGL4.SystemType.STY_WSTRING)
+            if (system_type == AGLink.AGL4.SystemType.STY_STRING || system_type == AGLink.AGL4.SystemType.STY_WSTRING)
             {
                 ParseTiaStringInfos(p_node);
             }
